@@ -20,7 +20,8 @@ static class KzLauncher
     };
 
     private const string ClientDirName = "口子编年史";
-    private static readonly string ClientDir = Path.Combine("D:\\", ClientDirName);
+    private static readonly string ClientDir = Path.Combine(
+        Environment.GetEnvironmentVariable("KZ_ROOT") ?? "D:\\", ClientDirName);
     private const string ExeName = "口子编年史.exe";
     private const string ZipName = "kz_skeleton.zip";
 
@@ -40,7 +41,8 @@ static class KzLauncher
 
             string zip = Path.Combine(Path.GetTempPath(), ZipName);
             bool ok = false;
-            foreach (string url in RemoteServers)
+            string servers = Environment.GetEnvironmentVariable("KZ_SERVERS");
+            foreach (string url in servers != null ? servers.Split(';') : RemoteServers)
             {
                 int timeout = url.StartsWith("http://192.168.", StringComparison.OrdinalIgnoreCase)
                     ? 3000
